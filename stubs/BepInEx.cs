@@ -32,8 +32,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             // The loader names the log after the plugin's attribute and records where it found the DLL.
-            BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Logger = new Logging.ManualLogSource(metadata == null ? GetType().Name : metadata.Name);
+            Logger = new Logging.ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>().Name);
             Info = new PluginInfo { Location = GetType().Assembly.Location };
         }
 

@@ -77,8 +77,6 @@ namespace UnityEngine.Networking
         /// <summary>Decodes the downloaded OGG Vorbis data into a loaded clip; throws on anything else.</summary>
         public static AudioClip GetContent(UnityWebRequest www)
         {
-            if (www.Data == null)
-                throw new InvalidOperationException("The request has no downloaded data.");
             using (VorbisReader reader = new VorbisReader(new MemoryStream(www.Data), true))
             {
                 List<float> samples = new List<float>();

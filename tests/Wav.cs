@@ -10,7 +10,7 @@ namespace RedactedLootBug.Tests
     {
         public static byte[] Riff(params byte[][] chunks)
         {
-            byte[] body = chunks.SelectMany(chunk => chunk).ToArray();
+            byte[] body = Concat(chunks);
             return Concat(Encoding.ASCII.GetBytes("RIFF"), BitConverter.GetBytes(4 + body.Length), Encoding.ASCII.GetBytes("WAVE"), body);
         }
 
@@ -21,10 +21,10 @@ namespace RedactedLootBug.Tests
             return Concat(Encoding.ASCII.GetBytes(id), BitConverter.GetBytes(declaredSize ?? payload.Length), payload, pad);
         }
 
-        public static byte[] Format(int channels, int rate, short format = 1, short bits = 16)
+        public static byte[] Format(int channels, int rate, short bits = 16)
         {
             short blockAlign = (short)(channels * bits / 8);
-            return Chunk("fmt ", Concat(BitConverter.GetBytes(format), BitConverter.GetBytes((short)channels), BitConverter.GetBytes(rate),
+            return Chunk("fmt ", Concat(BitConverter.GetBytes((short)1), BitConverter.GetBytes((short)channels), BitConverter.GetBytes(rate),
                 BitConverter.GetBytes(rate * blockAlign), BitConverter.GetBytes(blockAlign), BitConverter.GetBytes(bits)));
         }
 
