@@ -136,7 +136,7 @@ namespace RedactedLootBug
     /// It leaves the search detection, target selection,
     /// panic, attack, voice, animation, and hit sounds unchanged.
     /// </summary>
-    [BepInPlugin("fenmerix.redactedlootbug", "Redacted Loot Bug", "1.0.2")]
+    [BepInPlugin(PluginGuid, "Redacted Loot Bug", "1.0.2")]
     public sealed class RedactedLootBugPlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "fenmerix.redactedlootbug";
