@@ -56,8 +56,8 @@ namespace RedactedLootBug
 
                 // chunkStart is below fileEnd, which is at most bytes.Length, so this cast cannot
                 // overflow.
-                int id = (int)chunkStart;
-                uint size = U32(bytes, id + 4);
+                int chunkOffset = (int)chunkStart;
+                uint size = U32(bytes, chunkOffset + 4);
                 long payload = chunkStart + 8;
                 // RIFF chunks are word-aligned: an odd size is followed by one pad byte that is
                 // not part of the payload, so a 7-byte chunk occupies 8.
@@ -66,7 +66,7 @@ namespace RedactedLootBug
                 // after this every int cast of offsets inside the chunk is within the array.
                 if (payload + size > fileEnd || paddedEnd > fileEnd) throw Invalid("A WAV chunk or its padding exceeds the RIFF bounds.");
 
-                if (HasId(bytes, id, "fmt "))
+                if (HasId(bytes, chunkOffset, "fmt "))
                 {
                     if (hasFormat) throw Invalid("Multiple WAV format chunks are not supported.");
                     if (size < 16) throw Invalid("The WAV format chunk is truncated.");
@@ -87,7 +87,7 @@ namespace RedactedLootBug
                     sampleRate = (int)rate;
                     hasFormat = true;
                 }
-                else if (HasId(bytes, id, "data"))
+                else if (HasId(bytes, chunkOffset, "data"))
                 {
                     if (dataOffset >= 0) throw Invalid("Multiple WAV data chunks are not supported.");
                     dataOffset = (int)payload;
